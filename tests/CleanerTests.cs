@@ -75,7 +75,7 @@ namespace TaskQueueDatabaseCleaner.Tests
         public void AsksFirstAndMovesTheFolderOnlyOnYes()
         {
             var cleaner = Cleaner();
-            Xdotool($"mousemove --window {Box(Title)} 185 52 click 1");
+            Xdotool($"key --window {Box(Title)} Tab space"); // No: Tab moves from Yes to No, space presses it
             Ends(cleaner);
             Assert.True(File.Exists(Path.Combine(Data, "queue.db")));
             Assert.False(Directory.Exists(Data + ".Backup"));
