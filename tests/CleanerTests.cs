@@ -16,6 +16,7 @@ namespace TaskQueueDatabaseCleaner.Tests
         static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
         readonly string root = Directory.CreateTempSubdirectory("cleaner").FullName;
         string Data => Path.Combine(root, "data", "Services", "TaskQueue");
+        string Backup => Data + ".Backup";
         string Panel => Path.Combine(root, "cpf", "Trophy", "Services", "TaskQueue", "Panel");
 
         public CleanerTests()
@@ -45,7 +46,11 @@ namespace TaskQueueDatabaseCleaner.Tests
             return path;
         }
 
-        Process Stub(string name) => Process.Start(new ProcessStartInfo(Place(Path.Combine(root, "run"), name)) { WorkingDirectory = Path.Combine(root, "run") });
+        Process Stub(string name)
+        {
+            string run = Path.Combine(root, "run");
+            return Process.Start(new ProcessStartInfo(Place(run, name)) { WorkingDirectory = run });
+        }
 
         static string Xdotool(string args)
         {
@@ -78,25 +83,25 @@ namespace TaskQueueDatabaseCleaner.Tests
             Xdotool($"key --window {Box(Title)} Tab space"); // No: Tab moves from Yes to No, space presses it
             Ends(cleaner);
             Assert.True(File.Exists(Path.Combine(Data, "queue.db")));
-            Assert.False(Directory.Exists(Data + ".Backup"));
+            Assert.False(Directory.Exists(Backup));
 
             cleaner = Cleaner();
             Xdotool($"key --window {Box(Title)} Return");
             Ends(cleaner);
             Assert.False(Directory.Exists(Data));
-            Assert.True(File.Exists(Path.Combine(Data + ".Backup", "queue.db")));
+            Assert.True(File.Exists(Path.Combine(Backup, "queue.db")));
         }
 
         [Fact]
         public void SilentKeepsOneBackupAndStartsNoPanelWhenNothingRan()
         {
-            Directory.CreateDirectory(Data + ".Backup");
-            File.WriteAllText(Path.Combine(Data + ".Backup", "old.db"), "old");
+            Directory.CreateDirectory(Backup);
+            File.WriteAllText(Path.Combine(Backup, "old.db"), "old");
             Place(Panel, "TaskQueuePanel.exe");
 
             Ends(Cleaner("/S"));
             Assert.False(Directory.Exists(Data));
-            Assert.Equal(new[] { Path.Combine(Data + ".Backup", "queue.db") }, Directory.GetFiles(Data + ".Backup"));
+            Assert.Equal(new[] { Path.Combine(Backup, "queue.db") }, Directory.GetFiles(Backup));
             Thread.Sleep(500); // time for a wrongly started panel to note its start
             Assert.False(File.Exists(Path.Combine(Panel, "started.txt")));
         }
@@ -104,7 +109,7 @@ namespace TaskQueueDatabaseCleaner.Tests
         [Fact]
         public void AFailedMoveShowsTheErrorAndLeavesTheFolder()
         {
-            File.WriteAllText(Data + ".Backup", "a file, not a folder");
+            File.WriteAllText(Backup, "a file, not a folder");
             var cleaner = Cleaner("/s");
             Xdotool($"key --window {Box("DataBase Backup fails")} Return");
             Ends(cleaner);
@@ -120,7 +125,7 @@ namespace TaskQueueDatabaseCleaner.Tests
 
             Ends(Cleaner("/s"));
             Assert.True(server.WaitForExit(10000) && panel.WaitForExit(10000));
-            Assert.True(File.Exists(Path.Combine(Data + ".Backup", "queue.db")));
+            Assert.True(File.Exists(Path.Combine(Backup, "queue.db")));
 
             string note = Path.Combine(Panel, "started.txt");
             Until(() => File.Exists(note) && File.ReadAllText(note).EndsWith("\n"));
