@@ -206,13 +206,21 @@ namespace TaskQueueDatabaseCleaner
         private static void SafeKillProcessAndWait(string processPrefix)
         {
             // Kills one match per pass and checks again after 200 ms, so every match is gone
-            // before returning; a process that cannot be killed keeps this looping.
+            // before returning; a match that is already exiting, or that this account may not
+            // kill, ends the wait instead, so the backup and restart still run.
             while(IsApplicationInstanceRunning(processPrefix))
             {
                 Process p = FindApplicationProcess(processPrefix);
                 if(null != p)
                 {
-                    p.Kill();
+                    try
+                    {
+                        p.Kill();
+                    }
+                    catch
+                    {
+                        return;
+                    }
                 }
                 Thread.Sleep(200);
             }

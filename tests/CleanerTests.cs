@@ -29,9 +29,12 @@ namespace TaskQueueDatabaseCleaner.Tests
 
         public void Dispose() => Directory.Delete(root, true);
 
-        Process Cleaner(params string[] args)
+        Process Cleaner(params string[] args) => Cleaner(new[] { "mono" }, args);
+
+        // Starts the cleaner with the given command, which ends in mono.
+        Process Cleaner(string[] command, string[] args)
         {
-            var psi = new ProcessStartInfo("mono", args.Prepend(Path.Combine(Repo, "src/bin/Debug/net48/TaskQueueDatabaseCleaner.exe")));
+            var psi = new ProcessStartInfo(command[0], command.Skip(1).Append(Path.Combine(Repo, "src/bin/Debug/net48/TaskQueueDatabaseCleaner.exe")).Concat(args));
             psi.Environment["MONO_IOMAP"] = "all";
             psi.Environment["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
             psi.Environment["CommonProgramFiles(x86)"] = Path.Combine(root, "cpf");
@@ -126,7 +129,29 @@ namespace TaskQueueDatabaseCleaner.Tests
             Ends(Cleaner("/s"));
             Assert.True(server.WaitForExit(10000) && panel.WaitForExit(10000));
             Assert.True(File.Exists(Path.Combine(Backup, "queue.db")));
+            PanelStartedOnce();
+        }
 
+        [Fact]
+        public void AServerThisAccountMayNotKillStillLeavesTheBackupAndRestart()
+        {
+            Place(Panel, "TaskQueuePanel.exe");
+            string run = Path.Combine(root, "run"), stub = Place(run, "TaskQueueServer");
+            File.SetUnixFileMode(root, File.GetUnixFileMode(root) | UnixFileMode.OtherExecute);
+            File.SetUnixFileMode(run, File.GetUnixFileMode(run) | UnixFileMode.OtherWrite);
+            // The server runs as nobody, and the cleaner lacks the capability to kill others' processes.
+            var server = Process.Start(new ProcessStartInfo("setpriv", "--reuid=nobody --regid=nogroup --clear-groups " + stub) { WorkingDirectory = run });
+
+            Ends(Cleaner(new[] { "setpriv", "--bounding-set=-kill", "mono" }, new[] { "/s" }));
+            server.Kill();
+            server.WaitForExit();
+            Assert.True(File.Exists(Path.Combine(Backup, "queue.db")));
+            PanelStartedOnce();
+        }
+
+        // The panel was started once from its folder; it is then stopped, and gone when this returns.
+        void PanelStartedOnce()
+        {
             string note = Path.Combine(Panel, "started.txt");
             Until(() => File.Exists(note) && File.ReadAllText(note).EndsWith("\n"));
             int pid = int.Parse(Assert.Single(File.ReadAllLines(note)));
