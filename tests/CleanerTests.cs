@@ -18,6 +18,7 @@ namespace TaskQueueDatabaseCleaner.Tests
         string Data => Path.Combine(root, "data", "Services", "TaskQueue");
         string Backup => Data + ".Backup";
         string Panel => Path.Combine(root, "cpf", "Trophy", "Services", "TaskQueue", "Panel");
+        string Run => Path.Combine(root, "run"); // where the stand-ins for the running programs start
 
         public CleanerTests()
         {
@@ -49,11 +50,7 @@ namespace TaskQueueDatabaseCleaner.Tests
             return path;
         }
 
-        Process Stub(string name)
-        {
-            string run = Path.Combine(root, "run");
-            return Process.Start(new ProcessStartInfo(Place(run, name)) { WorkingDirectory = run });
-        }
+        Process Stub(string name) => Process.Start(new ProcessStartInfo(Place(Run, name)) { WorkingDirectory = Run });
 
         static string Xdotool(string args)
         {
@@ -136,11 +133,11 @@ namespace TaskQueueDatabaseCleaner.Tests
         public void AServerThisAccountMayNotKillStillLeavesTheBackupAndRestart()
         {
             Place(Panel, "TaskQueuePanel.exe");
-            string run = Path.Combine(root, "run"), stub = Place(run, "TaskQueueServer");
+            string stub = Place(Run, "TaskQueueServer");
             File.SetUnixFileMode(root, File.GetUnixFileMode(root) | UnixFileMode.OtherExecute);
-            File.SetUnixFileMode(run, File.GetUnixFileMode(run) | UnixFileMode.OtherWrite);
+            File.SetUnixFileMode(Run, File.GetUnixFileMode(Run) | UnixFileMode.OtherWrite);
             // The server runs as nobody, and the cleaner lacks the capability to kill others' processes.
-            var server = Process.Start(new ProcessStartInfo("setpriv", "--reuid=nobody --regid=nogroup --clear-groups " + stub) { WorkingDirectory = run });
+            var server = Process.Start(new ProcessStartInfo("setpriv", "--reuid=nobody --regid=nogroup --clear-groups " + stub) { WorkingDirectory = Run });
 
             Ends(Cleaner(new[] { "setpriv", "--bounding-set=-kill", "mono" }, new[] { "/s" }));
             server.Kill();
