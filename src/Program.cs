@@ -42,9 +42,8 @@ namespace TaskQueueDatabaseCleaner
             try
             {
                 var current = Process.GetCurrentProcess();
-                var others = Process.GetProcesses();
 
-                foreach(var process in others)
+                foreach(var process in Process.GetProcesses())
                 {
                     // Matches any process whose name contains the prefix, skipping this process
                     // and any name containing "vshost".
@@ -67,9 +66,8 @@ namespace TaskQueueDatabaseCleaner
             try
             {
                 var current = Process.GetCurrentProcess();
-                var others = Process.GetProcesses();
 
-                foreach(var process in others)
+                foreach(var process in Process.GetProcesses())
                 {
                     if(current.Id != process.Id && -1 != process.ProcessName.IndexOf(prefix, StringComparison.CurrentCultureIgnoreCase) && -1 == process.ProcessName.IndexOf("vshost", StringComparison.CurrentCultureIgnoreCase))
                     {
