@@ -186,17 +186,17 @@ namespace TaskQueueDatabaseCleaner
         /// </summary>
         private static void StartTaskQueue()
         {
-            string exePath = CommonProgramFilesx86;
-            exePath = Path.Combine(exePath, @"Trophy\Services\TaskQueue\Panel");
-            string exeTarget = Path.Combine(exePath, "TaskQueuePanel.exe");
+            string exeFolder = CommonProgramFilesx86;
+            exeFolder = Path.Combine(exeFolder, @"Trophy\Services\TaskQueue\Panel");
+            string exeTarget = Path.Combine(exeFolder, "TaskQueuePanel.exe");
 
-            ProcessStart(exePath, exeTarget);
+            ProcessStart(exeFolder, exeTarget);
         }
-        private static void ProcessStart(string exePath, string exeTarget)
+        private static void ProcessStart(string exeFolder, string exeTarget)
         {
             ProcessStartInfo psi = new ProcessStartInfo();
             psi.FileName = exeTarget;
-            psi.WorkingDirectory = exePath;
+            psi.WorkingDirectory = exeFolder;
             psi.UseShellExecute = true;
             Process.Start(psi);
         }
